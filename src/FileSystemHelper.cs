@@ -62,7 +62,7 @@ namespace DWSpectrumCleanupTool.Utils
         }
 
         /// <summary>
-        /// Get directory size by filtering for specific file extensions (e.g., ["*.avi", "*.mkv", "*.mp4"])
+        /// Get directory size by filtering for specific file extensions (e.g., [".avi", ".mkv", ".mp4"])
         /// If maxDepth is specified, only scans that many levels deep (optimization for media folders)
         /// </summary>
         public static long GetDirectorySize(string directoryPath, string[]? extensionFilter = null, int? maxDepth = null)
@@ -291,10 +291,10 @@ namespace DWSpectrumCleanupTool.Utils
                         var shouldSkip = false;
                         foreach (var excluded in excludeFolders)
                         {
-                            // Matches a whole folder name between separators, so "Cache" excludes
-                            // "\Cache\" but not "\MyCache\".
-                            if (sourceFile.Contains(@"\" + excluded + @"\", StringComparison.OrdinalIgnoreCase) ||
-                                sourceFile.EndsWith(@"\" + excluded, StringComparison.OrdinalIgnoreCase))
+                            // Matches a whole folder name between the platform's separators, so
+                            // "Cache" excludes "\Cache\" (or "/Cache/") but not "\MyCache\".
+                            if (sourceFile.Contains(Path.DirectorySeparatorChar + excluded + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) ||
+                                sourceFile.EndsWith(Path.DirectorySeparatorChar + excluded, StringComparison.OrdinalIgnoreCase))
                             {
                                 shouldSkip = true;
                                 break;
@@ -379,8 +379,8 @@ namespace DWSpectrumCleanupTool.Utils
                         bool shouldSkip = false;
                         foreach (var excluded in excludeFolders)
                         {
-                            if (sourceFile.Contains(@"\" + excluded + @"\", StringComparison.OrdinalIgnoreCase) ||
-                                sourceFile.EndsWith(@"\" + excluded, StringComparison.OrdinalIgnoreCase))
+                            if (sourceFile.Contains(Path.DirectorySeparatorChar + excluded + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) ||
+                                sourceFile.EndsWith(Path.DirectorySeparatorChar + excluded, StringComparison.OrdinalIgnoreCase))
                             {
                                 shouldSkip = true;
                                 break;
