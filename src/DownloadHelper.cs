@@ -59,6 +59,9 @@ namespace DWSpectrumCleanupTool.Utils
         public static async Task<bool> DownloadFileAsync(string fileUrl, string destinationPath,
             IProgress<int>? progress = null, System.Threading.CancellationToken cancellationToken = default)
         {
+            // Set once the destination is opened (and truncated); a failure before that leaves a
+            // file already there untouched.
+            var fileOpened = false;
             try
             {
                 // ResponseHeadersRead returns once headers arrive, so the body is streamed to disk
@@ -81,6 +84,7 @@ namespace DWSpectrumCleanupTool.Utils
                 using var contentStream = await response.Content.ReadAsStreamAsync(cancellationToken);
                 using var fileStream = new FileStream(destinationPath, FileMode.Create, FileAccess.Write, FileShare.None,
                     bufferSize: 8192, useAsync: true);
+                fileOpened = true;
 
                 var totalBytesRead = 0L;
                 var buffer = new byte[8192];
@@ -123,7 +127,7 @@ namespace DWSpectrumCleanupTool.Utils
             catch (Exception)
             {
                 // Clean up partial file on error
-                if (File.Exists(destinationPath))
+                if (fileOpened && File.Exists(destinationPath))
                 {
                     // A failed delete is ignored so the method still returns false instead of
                     // throwing.

@@ -23,9 +23,8 @@ namespace DWSpectrumCleanupTool.Utils
                     Directory.CreateDirectory(directoryPath);
                 }
 
-                // A fixed name is used, so an existing "test.txt" in the folder is overwritten and
-                // then deleted.
-                var testFile = Path.Combine(directoryPath, "test.txt");
+                // A random name keeps the probe clear of any file already in the folder.
+                var testFile = Path.Combine(directoryPath, Path.GetRandomFileName());
                 File.WriteAllText(testFile, "Test");
 
                 var content = File.ReadAllText(testFile);
@@ -313,13 +312,16 @@ namespace DWSpectrumCleanupTool.Utils
                         }
                     }
 
-                    // The per-file result is ignored, so the method returns true even when some
-                    // files failed to copy.
-                    CopyFileToBackup(sourceFile, backupRootPath, out var fileError);
+                    // The first file's error is kept and the copy goes on, so the method returns
+                    // false for an incomplete backup.
+                    if (!CopyFileToBackup(sourceFile, backupRootPath, out var fileError))
+                    {
+                        errorMessage ??= fileError;
+                    }
                     // Continue on errors - some files might be locked
                 }
 
-                return true;
+                return errorMessage == null;
             }
             catch (Exception ex)
             {
@@ -358,6 +360,7 @@ namespace DWSpectrumCleanupTool.Utils
 
                 // Copy files
                 var fileCount = 0;
+                string firstError = null;
 
                 // Files are enumerated lazily; a folder that becomes inaccessible mid-walk throws
                 // out of the loop and the whole copy reports failure.
@@ -399,8 +402,10 @@ namespace DWSpectrumCleanupTool.Utils
                         }
                     }
 
-                    // Use async copy for better performance
-                    await CopyFileToBackupAsync(sourceFile, backupRootPath);
+                    // Use async copy for better performance; the first file's error is kept and
+                    // the copy goes on.
+                    var (copied, fileError) = await CopyFileToBackupAsync(sourceFile, backupRootPath);
+                    firstError ??= copied ? null : fileError;
 
                     fileCount++;
                     // Reporting every tenth file keeps UI updates cheap; Yield returns control
@@ -420,7 +425,7 @@ namespace DWSpectrumCleanupTool.Utils
                     progress?.Report("Completed");
                 }
 
-                return (true, null);
+                return (firstError == null, firstError);
             }
             catch (Exception ex)
             {

@@ -89,6 +89,12 @@ namespace CleanupUtils.Tests
             Assert.False(await DownloadHelper.DownloadFileAsync(server.Url + "a.bin", destination));
 
             Assert.False(File.Exists(destination));
+
+            // A file already there is kept, as nothing was downloaded to replace it.
+            var kept = Path.Combine(folder.Path, "kept.bin");
+            File.WriteAllText(kept, "good");
+            Assert.False(await DownloadHelper.DownloadFileAsync(server.Url + "kept.bin", kept));
+            Assert.Equal("good", File.ReadAllText(kept));
         }
 
         [Fact]

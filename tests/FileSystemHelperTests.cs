@@ -18,6 +18,13 @@ namespace CleanupUtils.Tests
 
             // The probe file is gone again.
             Assert.Empty(Directory.GetFileSystemEntries(target));
+
+            // A user's own test.txt is left as it was.
+            var own = Path.Combine(target, "test.txt");
+            File.WriteAllText(own, "mine");
+            Assert.True(FileSystemHelper.TestDirectoryWritable(target));
+            Assert.Equal("mine", File.ReadAllText(own));
+            Assert.Single(Directory.GetFileSystemEntries(target));
         }
 
         [Fact]
@@ -142,6 +149,28 @@ namespace CleanupUtils.Tests
             Assert.Equal(2, progress.Reports.Count);
             Assert.EndsWith(".mp4", progress.Reports[0]);
             Assert.Equal("Completed", progress.Reports[1]);
+        }
+
+        [Fact]
+        public async Task ALockedFileFailsTheFolderBackupButTheRestIsCopied()
+        {
+            using var folder = new TempFolder();
+            folder.Write("media/a.mp4", 1);
+            var locked = folder.Write("media/b.mp4", 1);
+            var media = Path.Combine(folder.Path, "media");
+            var backupRoot = Path.Combine(folder.Path, "backup");
+
+            using (new FileStream(locked, FileMode.Open, FileAccess.Read, FileShare.None))
+            {
+                var copied = FileSystemHelper.CopyDirectoryToBackup(media, backupRoot, out var error);
+                var (success, asyncError) = await FileSystemHelper.CopyDirectoryToBackupAsync(media, backupRoot);
+
+                Assert.False(copied);
+                Assert.Contains("b.mp4", error);
+                Assert.False(success);
+                Assert.Contains("b.mp4", asyncError);
+            }
+            Assert.Equal(new[] { "a.mp4" }, BackedUp(backupRoot, media));
         }
 
         [Fact]
