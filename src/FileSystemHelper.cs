@@ -405,7 +405,10 @@ namespace DWSpectrumCleanupTool.Utils
                     // Use async copy for better performance; the first file's error is kept and
                     // the copy goes on.
                     var (copied, fileError) = await CopyFileToBackupAsync(sourceFile, backupRootPath);
-                    firstError ??= copied ? null : fileError;
+                    if (!copied)
+                    {
+                        firstError ??= fileError;
+                    }
 
                     fileCount++;
                     // Reporting every tenth file keeps UI updates cheap; Yield returns control
